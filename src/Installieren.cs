@@ -213,8 +213,8 @@ internal static class Installieren
             using var antwort = await http.GetAsync(url, HttpCompletionOption.ResponseHeadersRead);
             antwort.EnsureSuccessStatusCode();
             var gesamt = antwort.Content.Headers.ContentLength ?? 0;
-            await using var ein = await antwort.Content.ReadAsStreamAsync();
-            await using var aus = File.Create(zip);
+            using var ein = await antwort.Content.ReadAsStreamAsync();
+            using var aus = File.Create(zip);
             var puffer = new byte[65536];
             long gelesen = 0; int n, letzte = -1;
             while ((n = await ein.ReadAsync(puffer)) > 0)

@@ -202,7 +202,7 @@ internal sealed class SetupFenster : Form
         // leaves the path null.
         Invoke(() =>
         {
-            using var dialog = new FolderBrowserDialog { SelectedPath = start ?? "", UseDescriptionForTitle = true, Description = Programm.T("Installationsordner wählen", "Choose installation folder") };
+            using var dialog = new FolderBrowserDialog { SelectedPath = start ?? "", Description = Programm.T("Installationsordner wählen", "Choose installation folder") };
             if (dialog.ShowDialog(this) == DialogResult.OK) gewaehlt = dialog.SelectedPath;
         });
         return new { pfad = gewaehlt };

@@ -9,6 +9,22 @@ namespace BelraVik;
 /// <summary>Start des Programms und was alle Teile brauchen: Sprache, Version, Ressourcen, Symbol, Öffnen.</summary>
 internal static class Programm
 {
+    private static readonly Dictionary<string, Assembly?> Bibliotheken = new();
+
+    // Die Bibliotheken sind in die exe eingebettet, damit sie allein in den Programmordner kopiert werden kann.
+    private static Assembly? Bibliothek(object? _, ResolveEventArgs e)
+    {
+        var name = new AssemblyName(e.Name).Name + ".dll";
+        lock (Bibliotheken)
+        {
+            if (Bibliotheken.TryGetValue(name, out var geladen)) return geladen;
+            using var s = Ressource(name);
+            var bytes = new MemoryStream();
+            s?.CopyTo(bytes);
+            return Bibliotheken[name] = s == null ? null : Assembly.Load(bytes.ToArray());
+        }
+    }
+
     public static bool Deutsch => CultureInfo.CurrentUICulture.TwoLetterISOLanguageName == "de";
 
     public static string T(string de, string en) => Deutsch ? de : en;
@@ -21,12 +37,19 @@ internal static class Programm
 
     public static void Oeffnen(string ziel)
     {
-        try { Process.Start(new ProcessStartInfo(ziel) { UseShellExecute = true }); }
+        // Monos Shell-Öffnen findet unter Linux kein Programm: dort öffnet xdg-open.
+        try { Process.Start(Environment.OSVersion.Platform == PlatformID.Win32NT ? new ProcessStartInfo(ziel) { UseShellExecute = true } : new ProcessStartInfo("xdg-open", "\"" + ziel + "\"")); }
         catch { /* kein Programm dafür */ }
     }
 
     [STAThread]
     public static void Main(string[] args)
+    {
+        AppDomain.CurrentDomain.AssemblyResolve += Bibliothek;
+        Starten(args);
+    }
+
+    private static void Starten(string[] args)
     {
         if (args.Contains("--tray")) Tray.Starten();
         else if (args.Contains("--dienst")) ServiceBase.Run(new Dienst());

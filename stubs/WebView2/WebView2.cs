@@ -205,7 +205,9 @@ namespace Microsoft.Web.WebView2.Core
             foreach (var zeile in r.Headers.Split(new[] { "\r\n", "\n" }, StringSplitOptions.RemoveEmptyEntries))
             {
                 var teile = zeile.Split(new[] { ':' }, 2);
-                if (teile.Length == 2) antwort.Headers[teile[0].Trim()] = teile[1].Trim();
+                if (teile.Length != 2) continue;
+                if (teile[0].Trim().Equals("Content-Type", StringComparison.OrdinalIgnoreCase)) antwort.ContentType = teile[1].Trim();
+                else antwort.Headers[teile[0].Trim()] = teile[1].Trim();
             }
             var inhalt = new MemoryStream();
             r.Content?.CopyTo(inhalt);

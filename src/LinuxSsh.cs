@@ -39,7 +39,7 @@ internal static class LinuxSsh
         try { c.Connect(); }
         catch (SshAuthenticationException ex)
         {
-            throw new Exception(T("Anmeldung abgelehnt (Benutzer, Passwort oder Schlüssel prüfen): ", "Sign-in refused (check user, password or key): ") + ex.Message, ex);
+            throw new Exception(T("Anmeldung abgelehnt (Benutzer, Passwort oder Schlüssel prüfen): ", "Sign-in refused (check user, password or key): ") + ex.Message);
         }
     }
 

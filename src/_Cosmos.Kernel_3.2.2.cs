@@ -79,8 +79,8 @@ namespace BelraVik
 
             string nextId = Lauf("pvesh get /cluster/nextid 2>/dev/null");
 
-            // Speicher für Container: Name, Typ, freier Platz in MB
-            var speicher = Lauf("pvesm status -content rootdir 2>/dev/null | awk 'NR>1 && $3==\"active\" {printf \"%s|%s|%d\\n\", $1, $2, $6/1048576}'")
+            // Speicher für Container: Name, Typ, freier Platz in MB (pvesm zeigt KiB)
+            var speicher = Lauf("pvesm status -content rootdir 2>/dev/null | awk 'NR>1 && $3==\"active\" {printf \"%s|%s|%d\\n\", $1, $2, $6/1024}'")
                 .Split('\n', StringSplitOptions.RemoveEmptyEntries)
                 .Select(z => z.Split('|'))
                 .Where(a => a.Length == 3)

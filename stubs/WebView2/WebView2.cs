@@ -112,7 +112,6 @@ namespace Microsoft.Web.WebView2.Core
             var ziel = basis == null ? uri : Adresse + uri.Substring(basis.Length);
             Console.WriteLine("WebView2 stand-in: " + ziel);
             steuerung.Text = ziel;
-            steuerung.Invalidate();
             var programm = System.Environment.GetEnvironmentVariable("WEBVIEW2_BROWSER") ?? "/usr/bin/chromium";
             if (!File.Exists(programm)) return;
             var daten = Environment.UserDataFolder ?? Path.Combine(Path.GetTempPath(), "webview2-stand-in");
@@ -235,10 +234,14 @@ namespace Microsoft.Web.WebView2.WinForms
         }
 
         // Shows where the page is served, so the window isn't empty.
-        protected override void OnPaint(PaintEventArgs e)
+        private readonly Label hinweis = new() { Dock = DockStyle.Top, Height = 40, ForeColor = System.Drawing.Color.White };
+
+        public WebView2() => Controls.Add(hinweis);
+
+        protected override void OnTextChanged(EventArgs e)
         {
-            base.OnPaint(e);
-            TextRenderer.DrawText(e.Graphics, "WebView2 stand-in: " + Text, Font, ClientRectangle, System.Drawing.Color.White);
+            base.OnTextChanged(e);
+            hinweis.Text = "WebView2 stand-in: " + Text;
         }
 
         protected override void Dispose(bool disposing)

@@ -311,8 +311,9 @@ internal static class Installieren
     {
         try
         {
-            var p = Process.Start(new ProcessStartInfo(prog, args) { UseShellExecute = false, CreateNoWindow = true, RedirectStandardOutput = true, RedirectStandardError = true })!;
-            var a = p.StandardOutput.ReadToEnd() + p.StandardError.ReadToEnd();
+            using var p = Process.Start(new ProcessStartInfo(prog, args) { UseShellExecute = false, CreateNoWindow = true, RedirectStandardOutput = true, RedirectStandardError = true })!;
+            var fehler = p.StandardError.ReadToEndAsync();
+            var a = p.StandardOutput.ReadToEnd() + fehler.Result;
             p.WaitForExit(60000);
             if (log != null && p.ExitCode != 0 && a.Trim().Length > 0) log(prog + ": " + a.Trim());
             return p.ExitCode;
@@ -344,12 +345,13 @@ internal static class Installieren
         AltesBeenden(_ => { });
         DienstEntfernen(_ => { });
 
-        // Cloud-Verbindung trennen, falls das Skript vorhanden ist
+        // Cloud-Verbindung trennen, falls das Skript vorhanden ist – nur im Dienstmodus: im Anmeldemodus
+        // darf der Benutzer den Serverordner ändern, das Skript liefe dann mit Administratorrechten.
         try
         {
             var nodeId = Path.Combine(ordner, "laufzeit", "node.exe");
             var aufraumer = Path.Combine(ordner, "server", "cloud-trennen.js");
-            if (File.Exists(nodeId) && File.Exists(aufraumer))
+            if (File.Exists(nodeId) && File.Exists(aufraumer) && Konfig.Laden(ordner).Modus == "dienst")
             {
                 var s = new ProcessStartInfo(nodeId, "\"" + aufraumer + "\"") { UseShellExecute = false, CreateNoWindow = true };
                 s.Environment["LANVEDOR_MEDIA_DATEN"] = Konfig.Datenordner;

@@ -97,6 +97,10 @@ public sealed class WindowsTests(Einrichtung e) : IClassFixture<Einrichtung>
         using var run = Registry.LocalMachine.OpenSubKey(Run);
         Assert.EndsWith("--tray", (string)run!.GetValue("BelraVik")!);
         Assert.Contains(e.Fenster.Ereignisse, x => x["ereignis"]?.GetValue<string>() == "schritt" && x["text"]!["zeile"]!.GetValue<int>() == 100);
+        // a helper command that writes much error output ends, and its exit code comes back
+        var befehl = Task.Run(() => Installieren.Befehl("sh", "-c \"head -c 300000 /dev/zero >&2; exit 5\"", null));
+        Assert.True(befehl.Wait(TimeSpan.FromSeconds(30)));
+        Assert.Equal(5, befehl.Result);
     }
 
     [Fact]
@@ -152,6 +156,12 @@ public sealed class WindowsTests(Einrichtung e) : IClassFixture<Einrichtung>
         var ordner = Path.Combine(Path.GetTempPath(), "belravik-" + Guid.NewGuid().ToString("N"));
         new Konfig { Ordner = ordner }.Speichern();
         Registrieren(ordner);
+        // login mode: the user may change the server folder, so its cloud script is not run by the uninstaller
+        Directory.CreateDirectory(Path.Combine(ordner, "server"));
+        File.WriteAllText(Path.Combine(ordner, "server", "cloud-trennen.js"), "");
+        Directory.CreateDirectory(Path.Combine(ordner, "laufzeit"));
+        File.WriteAllText(Path.Combine(ordner, "laufzeit", "node.exe"), $"#!/bin/sh\ntouch {ordner}.getrennt\n");
+        Hilfen.Starten("chmod", $"+x {ordner}/laufzeit/node.exe").WaitForExit();
         try
         {
             Hilfen.Starten("mono", $"\"{Hilfen.Exe}\" --entfernen --still", Path.Combine(Hilfen.Repo, "stubs", "windows")).WaitForExit();
@@ -159,6 +169,7 @@ public sealed class WindowsTests(Einrichtung e) : IClassFixture<Einrichtung>
             using (var u = Registry.LocalMachine.OpenSubKey(Uninstall)) Assert.Null(u);
             for (int i = 0; i < 40 && Directory.Exists(ordner); i++) Thread.Sleep(250);
             Assert.False(Directory.Exists(ordner));
+            Assert.False(File.Exists(ordner + ".getrennt"));
         }
         finally { Registrieren(e.Ordner); }
     }

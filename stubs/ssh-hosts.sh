@@ -9,7 +9,7 @@ set -e
 DIR=${2:-/tmp/belravik-ssh}
 STUBS=$(cd "$(dirname "$0")" && pwd)
 
-stop() { for h in linux proxmox; do [ -f "$DIR/$h.pid" ] && kill "$(cat "$DIR/$h.pid")" 2>/dev/null; rm -f "$DIR/$h.pid"; done; true; }
+stop() { for h in linux proxmox; do [ -f "$DIR/$h.pid" ] && { kill "$(cat "$DIR/$h.pid")" 2>/dev/null || true; }; rm -f "$DIR/$h.pid"; done; true; }
 
 case "$1" in
   stop) stop ;;
@@ -41,6 +41,8 @@ EOT
       [ "$name" = proxmox ] && echo "SetEnv PATH=$STUBS/proxmox:/usr/local/sbin:/usr/local/bin:/usr/sbin:/usr/bin:/sbin:/bin" >> "$DIR/$name.conf"
       /usr/sbin/sshd -f "$DIR/$name.conf"
     done
+    # sshd writes its pid file once it listens
+    for i in $(seq 50); do [ -f "$DIR/linux.pid" ] && [ -f "$DIR/proxmox.pid" ] && break; sleep 0.1; done
     echo "SSH hosts: 127.0.0.1:2222 (Linux), 127.0.0.1:2223 (Proxmox); key $DIR/schluessel" ;;
   *) echo "usage: $0 start|stop [DIR]"; exit 2 ;;
 esac

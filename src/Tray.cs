@@ -1,4 +1,3 @@
-using BelraVik;
 using System;
 using System.ServiceProcess;
 using System.Windows.Forms;

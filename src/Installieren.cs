@@ -349,11 +349,11 @@ internal static class Installieren
         // darf der Benutzer den Serverordner ändern, das Skript liefe dann mit Administratorrechten.
         try
         {
-            var nodeId = Path.Combine(ordner, "laufzeit", "node.exe");
+            var nodeExe = Path.Combine(ordner, "laufzeit", "node.exe");
             var aufraumer = Path.Combine(ordner, "server", "cloud-trennen.js");
-            if (File.Exists(nodeId) && File.Exists(aufraumer) && Konfig.Laden(ordner).Modus == "dienst")
+            if (File.Exists(nodeExe) && File.Exists(aufraumer) && Konfig.Laden(ordner).Modus == "dienst")
             {
-                var s = new ProcessStartInfo(nodeId, "\"" + aufraumer + "\"") { UseShellExecute = false, CreateNoWindow = true };
+                var s = new ProcessStartInfo(nodeExe, "\"" + aufraumer + "\"") { UseShellExecute = false, CreateNoWindow = true };
                 s.Environment["LANVEDOR_MEDIA_DATEN"] = Konfig.Datenordner;
                 using var cp = Process.Start(s); cp?.WaitForExit(20000);
             }

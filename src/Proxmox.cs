@@ -96,7 +96,7 @@ namespace BelraVik
 
             // Datenträger, die bestehende Container schon einbinden, und weitere Ordner,
             // die als Medienordner in Frage kommen.
-            var ctStatt = Lauf(
+            var ctEinbindungen = Lauf(
                 "for f in /etc/pve/lxc/*.conf; do id=$(basename $f .conf); grep -E '^mp[0-9]+:' $f | while IFS= read -r z; do v=$(echo \"$z\" | sed -E 's/^mp[0-9]+: *([^,]+),.*/\\1/'); m=$(echo \"$z\" | sed -nE 's/.*mp=([^,]+).*/\\1/p'); case \"$v\" in /*) h=$v;; *) h=$(pvesm path \"$v\" 2>/dev/null);; esac; n=$(sed -nE 's/^hostname: *//p' $f | head -1); [ -n \"$h\" ] && [ -d \"$h\" ] && echo \"$h|Container $id $n: $m\"; done; done 2>/dev/null | sort -u | head -50")
                 .Split('\n', StringSplitOptions.RemoveEmptyEntries);
             var gefunden = Lauf(
@@ -104,7 +104,7 @@ namespace BelraVik
                 .Split('\n', StringSplitOptions.RemoveEmptyEntries);
             // Each line is "path|title". Splitting at the first '|' only keeps any further '|'
             // inside the title.
-            var bekannt = ctStatt.Select(z => z.Split('|', 2)).Where(a => a.Length == 2)
+            var bekannt = ctEinbindungen.Select(z => z.Split('|', 2)).Where(a => a.Length == 2)
                 .Select(a => (Pfad: a[0], Titel: a[1])).ToList();
             // Lists each path once, with the distinct "Container id name" parts before ':'. Found
             // folders not already mounted by a container are added with an empty Container.

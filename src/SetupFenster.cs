@@ -100,7 +100,7 @@ internal sealed class SetupFenster : Form
     }
 
     private void Log(string t) => Senden(new { ereignis = "log", text = t });
-    private void Schritt(int p, string t) => Senden(new { ereignis = "schritt", text = new { zeile = p, text = t } });
+    private void Schritt(int p, string t) => Senden(new { ereignis = "schritt", text = new { prozent = p, text = t } });
 
     private readonly static JsonSerializerOptions JO = new() { PropertyNameCaseInsensitive = true };
 

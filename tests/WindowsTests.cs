@@ -96,7 +96,7 @@ public sealed class WindowsTests(Einrichtung e) : IClassFixture<Einrichtung>
         Assert.Equal((e.Ordner, "dienst", e.Port, Programm.Version), (k.Ordner, k.Modus, k.Port, k.Version));
         using var run = Registry.LocalMachine.OpenSubKey(Run);
         Assert.EndsWith("--tray", (string)run!.GetValue("BelraVik")!);
-        Assert.Contains(e.Fenster.Ereignisse, x => x["ereignis"]?.GetValue<string>() == "schritt" && x["text"]!["zeile"]!.GetValue<int>() == 100);
+        Assert.Contains(e.Fenster.Ereignisse, x => x["ereignis"]?.GetValue<string>() == "schritt" && x["text"]!["prozent"]!.GetValue<int>() == 100);
         // a helper command that writes much error output ends, and its exit code comes back
         var befehl = Task.Run(() => Installieren.Befehl("sh", "-c \"head -c 300000 /dev/zero >&2; exit 5\"", null));
         Assert.True(befehl.Wait(TimeSpan.FromSeconds(30)));
